@@ -1,0 +1,3 @@
+namespace RuneGains.App.Services;
+
+public sealed record ErrorReport(string ReferenceCode, string? LogDirectory);

@@ -1,0 +1,6 @@
+namespace RuneGains.App.Services;
+
+public interface IDevelopmentDatabaseStore
+{
+    Task ResetDatabaseAsync(CancellationToken cancellationToken = default);
+}

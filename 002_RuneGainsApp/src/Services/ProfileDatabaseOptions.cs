@@ -1,0 +1,6 @@
+namespace RuneGains.App.Services;
+
+public sealed class ProfileDatabaseOptions
+{
+    public string DatabasePath { get; set; } = string.Empty;
+}

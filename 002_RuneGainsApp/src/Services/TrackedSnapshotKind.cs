@@ -1,0 +1,7 @@
+namespace RuneGains.App.Services;
+
+public enum TrackedSnapshotKind
+{
+    Baseline,
+    AutomaticReset
+}

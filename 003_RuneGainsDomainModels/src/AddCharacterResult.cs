@@ -1,0 +1,10 @@
+namespace RuneGains.Domain.Models;
+
+public enum AddCharacterResult
+{
+    Added,
+    CharacterLimitReached,
+    DuplicateDisplayName,
+    HiscoresUnavailable,
+    SnapshotSaveFailed
+}

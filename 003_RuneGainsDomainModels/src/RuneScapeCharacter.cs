@@ -1,0 +1,6 @@
+namespace RuneGains.Domain.Models;
+
+public sealed record RuneScapeCharacter(
+    Guid Id,
+    string DisplayName,
+    DateTimeOffset AddedAt);

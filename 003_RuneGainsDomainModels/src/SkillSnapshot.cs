@@ -1,0 +1,7 @@
+namespace RuneGains.Domain.Models;
+
+public sealed record SkillSnapshot(
+    string SkillName,
+    int Rank,
+    int Level,
+    long Experience);

@@ -1,0 +1,9 @@
+namespace RuneGains.Domain.Models;
+
+public enum XpResetPeriod
+{
+    Daily,
+    Weekly,
+    Monthly,
+    Yearly
+}
