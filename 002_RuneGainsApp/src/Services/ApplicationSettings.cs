@@ -12,7 +12,8 @@ public sealed record ApplicationSettings(
     bool CompactMode,
     ThemePreset ThemePreset,
     DateTimeOffset? LastBackupExportedAtUtc,
-    DateTimeOffset? BackupReminderDismissedAtUtc)
+    DateTimeOffset? BackupReminderDismissedAtUtc,
+    Guid? SelectedDisplayCharacterId = null)
 {
     public static ApplicationSettings Default { get; } = new(
         TimeDisplayMode.Local,
@@ -86,5 +87,10 @@ public sealed record ApplicationSettings(
     public ApplicationSettings WithBackupReminderDismissedAtUtc(DateTimeOffset dismissedAtUtc) => this with
     {
         BackupReminderDismissedAtUtc = dismissedAtUtc
+    };
+
+    public ApplicationSettings WithSelectedDisplayCharacterId(Guid characterId) => this with
+    {
+        SelectedDisplayCharacterId = characterId
     };
 }

@@ -94,6 +94,11 @@ public sealed class ApplicationSettingsSessionState
         await SaveAsync(CurrentSettings.WithBackupReminderDismissedAtUtc(dismissedAtUtc), cancellationToken);
     }
 
+    public async Task UpdateSelectedDisplayCharacterAsync(Guid characterId, CancellationToken cancellationToken = default)
+    {
+        await SaveAsync(CurrentSettings.WithSelectedDisplayCharacterId(characterId), cancellationToken);
+    }
+
     public async Task ResetAsync(CancellationToken cancellationToken = default)
     {
         await settingsStore.ResetSettingsAsync(cancellationToken);

@@ -91,7 +91,7 @@ public sealed class HiscoresSnapshotParser
         return new PlayerSnapshot(
             PlayerName: playerName.Trim(),
             RetrievedAt: retrievedAt,
-            OverallSkill: overall,
+            Overall: overall,
             Skills: skills);
     }
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Options;
-using RuneGains.Domain.Options;
 
 namespace RuneGains.App.Services;
 

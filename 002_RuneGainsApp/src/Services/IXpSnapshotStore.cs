@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using RuneGains.Domain.Analytics;
 using RuneGains.Domain.Models;
 using System.Text.Json;
 

@@ -59,7 +59,7 @@ public sealed class ProfileSessionState
         var snapshot = await TryGetSnapshotAsync(characterDisplayName, cancellationToken);
         if (snapshot is null)
         {
-            return AddCharacterResult.UnableToVerifyHiscores;
+            return AddCharacterResult.HiscoresUnavailable;
         }
 
         var result = profile.TryAddCharacter(characterDisplayName, DateTimeOffset.UtcNow);
@@ -71,7 +71,7 @@ public sealed class ProfileSessionState
         var character = profile.MainCharacter;
         if (character is null)
         {
-            return AddCharacterResult.SaveFailed;
+            return AddCharacterResult.SnapshotSaveFailed;
         }
 
         try
@@ -84,7 +84,7 @@ public sealed class ProfileSessionState
             await profileStore.DeleteProfileAsync(cancellationToken);
             CurrentProfile = null;
             IsLoaded = true;
-            return AddCharacterResult.SaveFailed;
+            return AddCharacterResult.SnapshotSaveFailed;
         }
 
         CurrentProfile = profile;
@@ -102,18 +102,18 @@ public sealed class ProfileSessionState
         var normalizedDisplayName = displayName.Trim();
         if (CurrentProfile.Characters.Count >= 5)
         {
-            return AddCharacterResult.MaxCharactersReached;
+            return AddCharacterResult.CharacterLimitReached;
         }
 
         if (CurrentProfile.Characters.Any(character => string.Equals(character.DisplayName, normalizedDisplayName, StringComparison.OrdinalIgnoreCase)))
         {
-            return AddCharacterResult.DuplicateCharacter;
+            return AddCharacterResult.DuplicateDisplayName;
         }
 
         var snapshot = await TryGetSnapshotAsync(displayName, cancellationToken);
         if (snapshot is null)
         {
-            return AddCharacterResult.UnableToVerifyHiscores;
+            return AddCharacterResult.HiscoresUnavailable;
         }
 
         var result = CurrentProfile.TryAddCharacter(displayName, DateTimeOffset.UtcNow);
@@ -129,7 +129,7 @@ public sealed class ProfileSessionState
             {
                 CurrentProfile.RemoveCharacter(character.Id);
                 await profileStore.SaveProfileAsync(CurrentProfile, cancellationToken);
-                return AddCharacterResult.SaveFailed;
+                return AddCharacterResult.SnapshotSaveFailed;
             }
         }
 

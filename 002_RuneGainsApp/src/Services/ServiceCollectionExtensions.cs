@@ -1,6 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using RuneGains.App.Localization;
-using RuneGains.Domain.Calculations;
 
 namespace RuneGains.App.Services;
 
@@ -20,6 +18,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDataManagementStore>(serviceProvider => serviceProvider.GetRequiredService<SqliteProfileStore>());
         services.AddSingleton<IDataManagementActions, NoOpDataManagementActions>();
         services.AddSingleton<IDesktopHostService, UnsupportedDesktopHostService>();
+        services.AddSingleton<IErrorReportService, NoOpErrorReportService>();
         services.AddSingleton(TimeProvider.System);
         services.AddSingleton<LiveHiscoresSnapshotCache>();
         services.AddScoped<ProfileSessionState>();

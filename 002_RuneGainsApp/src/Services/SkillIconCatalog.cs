@@ -43,7 +43,7 @@ public static class SkillIconCatalog
         };
 
     // Sidebar order: the Overall row first, then the skills alphabetically.
-    public static IReadOnlyList<string> SkillNames { get; } = new ReadOnlyListWrapper<string>(new List<string> { OverallSkillName }
+    public static IReadOnlyList<string> SkillNames { get; } = new System.Collections.ObjectModel.ReadOnlyCollection<string>(new List<string> { OverallSkillName }
         .Concat(IconPaths.Keys.OrderBy(skillName => skillName, StringComparer.OrdinalIgnoreCase))
         .ToList());
 

@@ -283,7 +283,8 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                    CompactMode,
                    ThemePreset,
                    LastBackupExportedAtUtc,
-                   BackupReminderDismissedAtUtc
+                   BackupReminderDismissedAtUtc,
+                   SelectedDisplayCharacterId
             FROM AppSettings
             WHERE Id = 1;
             """;
@@ -325,7 +326,8 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
             reader.GetInt32(8) == 1,
             themePreset,
             ReadNullableDateTimeOffset(reader, 10),
-            ReadNullableDateTimeOffset(reader, 11));
+            ReadNullableDateTimeOffset(reader, 11),
+            reader.IsDBNull(12) ? null : Guid.Parse(reader.GetString(12)));
     }
 
     private static async Task EnsureAppSettingsSchemaAsync(
@@ -438,6 +440,14 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 cancellationToken);
         }
 
+        if (!columns.Contains("SelectedDisplayCharacterId"))
+        {
+            await ExecuteNonQueryAsync(
+                connection,
+                "ALTER TABLE AppSettings ADD COLUMN SelectedDisplayCharacterId TEXT NULL;",
+                cancellationToken);
+        }
+
         if (columns.Contains("ShowResetCards"))
         {
             await ExecuteNonQueryAsync(
@@ -475,6 +485,7 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 connection,
                 "ALTER TABLE HiscoreSnapshots ADD COLUMN BlockStartUtc TEXT NULL;",
                 cancellationToken);
+            await BackfillSnapshotMetadataAsync(connection, cancellationToken);
         }
 
         await ExecuteNonQueryAsync(
@@ -485,8 +496,6 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
             WHERE SnapshotKind = 'AutomaticReset' AND BlockStartUtc IS NOT NULL;
             """,
             cancellationToken);
-
-        await BackfillSnapshotMetadataAsync(connection, cancellationToken);
     }
 
     private static async Task BackfillSnapshotMetadataAsync(
@@ -599,7 +608,8 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 CompactMode,
                 ThemePreset,
                 LastBackupExportedAtUtc,
-                BackupReminderDismissedAtUtc)
+                BackupReminderDismissedAtUtc,
+                SelectedDisplayCharacterId)
             VALUES (
                 1,
                 $timeDisplayMode,
@@ -613,7 +623,8 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 $compactMode,
                 $themePreset,
                 $lastBackupExportedAtUtc,
-                $backupReminderDismissedAtUtc)
+                $backupReminderDismissedAtUtc,
+                $selectedDisplayCharacterId)
             ON CONFLICT(Id) DO UPDATE SET
                 TimeDisplayMode = excluded.TimeDisplayMode,
                 ShowResetTimestamps = excluded.ShowResetTimestamps,
@@ -626,7 +637,8 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 CompactMode = excluded.CompactMode,
                 ThemePreset = excluded.ThemePreset,
                 LastBackupExportedAtUtc = excluded.LastBackupExportedAtUtc,
-                BackupReminderDismissedAtUtc = excluded.BackupReminderDismissedAtUtc;
+                BackupReminderDismissedAtUtc = excluded.BackupReminderDismissedAtUtc,
+                SelectedDisplayCharacterId = excluded.SelectedDisplayCharacterId;
             """;
         command.Parameters.AddWithValue("$timeDisplayMode", settings.TimeDisplayMode.ToString());
         command.Parameters.AddWithValue("$showResetTimestamps", settings.ShowResetTimestamps ? 1 : 0);
@@ -640,6 +652,7 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
         command.Parameters.AddWithValue("$themePreset", settings.ThemePreset.ToString());
         command.Parameters.AddWithValue("$lastBackupExportedAtUtc", ToDatabaseValue(settings.LastBackupExportedAtUtc));
         command.Parameters.AddWithValue("$backupReminderDismissedAtUtc", ToDatabaseValue(settings.BackupReminderDismissedAtUtc));
+        command.Parameters.AddWithValue("$selectedDisplayCharacterId", settings.SelectedDisplayCharacterId?.ToString() ?? (object)DBNull.Value);
 
         await command.ExecuteNonQueryAsync(cancellationToken);
     }

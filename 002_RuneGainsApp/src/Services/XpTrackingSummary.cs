@@ -12,7 +12,8 @@ public sealed record XpTrackingSummary(
     IReadOnlyList<SkillTrendSeries> AllSkillTrends,
     IReadOnlyList<SkillXpGainRow> SkillGains,
     IReadOnlyList<SkillGoalProjection> SkillGoalProjections,
-    IReadOnlyList<RecentTimelineEntry> RecentTimelineEntries)
+    IReadOnlyList<RecentTimelineEntry> RecentTimelineEntries,
+    bool IsAdventureLogAvailable = true)
 {
     public static XpTrackingSummary Empty { get; } = new(
         LatestSnapshot: null,

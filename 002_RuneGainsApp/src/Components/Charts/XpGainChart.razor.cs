@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
-using RuneGains.Domain.Analytics;
 using RuneGains.App.Services;
 
 namespace RuneGains.App.Components.Charts;

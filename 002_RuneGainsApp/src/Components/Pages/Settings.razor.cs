@@ -1174,9 +1174,9 @@ public partial class Settings : ComponentBase, IDisposable
         result switch
         {
             AddCharacterResult.CharacterLimitReached => $"You can track up to {MaxTrackedCharacters} characters for now.",
-            AddCharacterResult.AlreadyTracked => "That character is already in your profile.",
-            AddCharacterResult.NotFound => "No public hiscores profile was found for that character. Check the name before adding it.",
-            AddCharacterResult.BaselineSnapshotFailed => "RuneGains found that character, but could not save the automatic baseline snapshot. Try again before daily tracking begins.",
+            AddCharacterResult.DuplicateDisplayName => "That character is already in your profile.",
+            AddCharacterResult.HiscoresUnavailable => "No public hiscores profile was found for that character. Check the name before adding it.",
+            AddCharacterResult.SnapshotSaveFailed => "RuneGains found that character, but could not save the automatic baseline snapshot. Try again before daily tracking begins.",
             _ => "The character could not be added."
         };
 
