@@ -448,7 +448,7 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
                 cancellationToken);
         }
 
-        if (columns.Contains("ShowResetCards"))
+        if (columns.Contains("ShowResetCards") && !columns.Contains("ShowResetTimestamps"))
         {
             await ExecuteNonQueryAsync(
                 connection,
