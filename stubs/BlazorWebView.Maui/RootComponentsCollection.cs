@@ -1,0 +1,11 @@
+/*
+ * Stands in for Microsoft.AspNetCore.Components.WebView.Maui, which is not served here: the root
+ * components of a BlazorWebView.
+ */
+using System.Collections.ObjectModel;
+
+namespace Microsoft.AspNetCore.Components.WebView.Maui;
+
+public class RootComponentsCollection : ObservableCollection<RootComponent>
+{
+}
