@@ -37,6 +37,18 @@ public sealed class DesktopTests : IDisposable
     }
 
     [Fact]
+    public void TheMainPageHostsTheRoutesOfAHostPageInTheBuildOutput()
+    {
+        Launch();
+
+        var view = new MainPage().FindByName<BlazorWebView>("blazorWebView");
+
+        var root = Assert.Single(view.RootComponents);
+        Assert.Equal(("#app", typeof(RuneGains.Desktop.Components.Routes)), (root.Selector, root.ComponentType));
+        Assert.Contains("<div id=\"app\">", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, view.HostPage!)));
+    }
+
+    [Fact]
     public async Task DesktopPreferencesAreSavedInTheConfigUnderTheHomeFolder()
     {
         var host = Launch().GetRequiredService<IDesktopHostService>();
