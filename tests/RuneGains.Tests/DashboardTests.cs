@@ -19,7 +19,7 @@ public sealed class DashboardTests : IDisposable
     {
         app.AnswerHiscores("Alpha", Csv(1_000));
         app.AnswerHiscores("Bravo", Csv(15_000_000));
-        using var context = CreateContext();
+        using var context = app.CreateContext();
         var (alpha, bravo) = await SeedAsync(context.Services, ApplicationSettings.Default with
         {
             DefaultDashboardTab = DashboardStartTab.SkillGraph,
@@ -52,7 +52,7 @@ public sealed class DashboardTests : IDisposable
     [Fact]
     public void Dashboard_WithoutAProfileShowsTheFirstRunPanel()
     {
-        using var context = CreateContext();
+        using var context = app.CreateContext();
 
         var page = context.Render<Dashboard>();
 
@@ -64,7 +64,7 @@ public sealed class DashboardTests : IDisposable
     public void Routes_ShowTheErrorPanelWithAReferenceCodeWhenAPageFails()
     {
         File.WriteAllText(app.DatabasePath, "not a database file, so the first query fails");
-        using var context = CreateContext();
+        using var context = app.CreateContext();
 
         var routes = context.Render<Routes>();
 
@@ -97,17 +97,5 @@ public sealed class DashboardTests : IDisposable
 
         await services.GetRequiredService<IApplicationSettingsStore>().SaveSettingsAsync(settings with { SelectedDisplayCharacterId = profile.Characters[1].Id });
         return (profile.Characters[0], profile.Characters[1]);
-    }
-
-    private BunitContext CreateContext()
-    {
-        var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        foreach (var descriptor in app.Services)
-        {
-            context.Services.Add(descriptor);
-        }
-
-        return context;
     }
 }

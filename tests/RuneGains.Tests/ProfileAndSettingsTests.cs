@@ -189,7 +189,7 @@ public sealed class ProfileAndSettingsTests : IDisposable
     public void PlayersLookupShowsStatsOrNotFound()
     {
         app.AnswerHiscores("Alpha", Csv);
-        using var context = CreateContext();
+        using var context = app.CreateContext();
         var page = context.Render<Players>();
 
         page.Find("#playerName").Change("Alpha");
@@ -207,7 +207,7 @@ public sealed class ProfileAndSettingsTests : IDisposable
     public void SettingsCreatesAProfileAddsAndRemovesACharacter()
     {
         app.AnswerHiscores("Alpha", Csv);
-        using var context = CreateContext();
+        using var context = app.CreateContext();
         var page = context.Render<Settings>();
         page.WaitForAssertion(() => page.FindAll("button[role=tab]")[2].Click());
 
@@ -232,16 +232,5 @@ public sealed class ProfileAndSettingsTests : IDisposable
         delete().Click();
         page.WaitForAssertion(() => Assert.Contains("Alpha was removed.", page.Markup));
         Assert.DoesNotContain("<td>Alpha</td>", page.Markup);
-    }
-
-    private BunitContext CreateContext()
-    {
-        var context = new BunitContext();
-        foreach (var descriptor in app.Services)
-        {
-            context.Services.Add(descriptor);
-        }
-
-        return context;
     }
 }

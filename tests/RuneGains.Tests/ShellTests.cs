@@ -16,12 +16,7 @@ public sealed class ShellTests : IDisposable
     public async Task EveryMenuLinkOpensItsPageInTheThemedLayout()
     {
         app.AnswerHiscores("Alpha", TestApp.HiscoresCsv(new Dictionary<string, long> { ["Attack"] = 5_000 }));
-        using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        foreach (var descriptor in app.Services)
-        {
-            context.Services.Add(descriptor);
-        }
+        using var context = app.CreateContext();
 
         var profile = context.Services.GetRequiredService<ProfileSessionState>();
         await profile.CreateProfileAsync("Me");

@@ -1,4 +1,5 @@
 using System.Net;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using RuneGains.App.Services;
 
@@ -55,6 +56,21 @@ public sealed class TestApp : IDisposable
     }
 
     public ServiceProvider Build() => Services.BuildServiceProvider();
+
+    /// <summary>
+    /// A bUnit context over the same services; chart interop calls are answered loosely.
+    /// </summary>
+    public BunitContext CreateContext()
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        foreach (var descriptor in Services)
+        {
+            context.Services.Add(descriptor);
+        }
+
+        return context;
+    }
 
     public void Dispose()
     {
