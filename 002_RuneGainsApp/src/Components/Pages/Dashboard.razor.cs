@@ -243,10 +243,9 @@ public partial class Dashboard : IDisposable
             return RuneScapeSkillLevelCalculator.GetDisplayLevel(row.SkillName, row.Experience, virtualLevelsEnabled: true);
         }
 
-        var skills = liveSummary.SkillGains.Where(skill => skill.SkillName != OverallSkillName).ToArray();
-        return skills.Length == 0
+        return liveSummary.LatestSnapshot is null
             ? row.Level
-            : skills.Sum(skill => RuneScapeSkillLevelCalculator.GetDisplayLevel(skill.SkillName, skill.Experience, virtualLevelsEnabled: true));
+            : RuneScapeSkillLevelCalculator.GetOverallLevel(liveSummary.LatestSnapshot, virtualLevelsEnabled: true);
     }
 
     private SkillLevelProgress GetProgress(SkillXpGainRow row) =>
