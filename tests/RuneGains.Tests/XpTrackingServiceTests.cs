@@ -8,7 +8,7 @@ namespace RuneGains.Tests;
 
 public sealed class XpTrackingServiceTests
 {
-    private const string Player = "Zezima";
+    private const string Player = "Copper_Wren";
     private const string HiscoresPath = $"/m=hiscore/index_lite.ws?player={Player}";
     private const string FeedPath = $"/m=adventurers-log/rssfeed?searchName={Player}";
 
@@ -43,6 +43,22 @@ public sealed class XpTrackingServiceTests
         Assert.Equal((6, 900L), (summary.OverallRankTrend.Count, summary.OverallRankTrend[^1].Value));
         Assert.True(summary.IsAdventureLogAvailable);
         Assert.Equal("Attack", Assert.Single(summary.RecentTimelineEntries).CategoryLabel);
+    }
+
+    [Fact]
+    public async Task Summary_CountsTodayFromASameDayBaselineBeforeALateResetSnapshot()
+    {
+        using var app = new TestApp();
+        app.AnswerHiscores(Player, Csv(attack: 151_000));
+        using var provider = app.Build();
+        var character = await SeedAsync(provider, (Day(14, 10), Csv(attack: 1_000)));
+        await provider.GetRequiredService<IXpSnapshotStore>()
+            .SaveAutomaticResetSnapshotAsync(character.Id, Day(14), Parse((Day(14, 11), Csv(attack: 151_000))));
+
+        var summary = await provider.GetRequiredService<XpTrackingService>().GetSummaryAsync(character, Now);
+
+        Assert.Equal(150_000, summary.PeriodGains[0].ExperienceGained);
+        Assert.Equal(150_000, summary.SkillGains[0].TodayExperienceGained);
     }
 
     [Theory]

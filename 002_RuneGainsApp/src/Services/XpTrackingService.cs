@@ -129,7 +129,9 @@ public sealed class XpTrackingService
 
     private async Task<XpHistory> LoadHistoryAsync(RuneScapeCharacter character, DateTimeOffset now, CancellationToken cancellationToken)
     {
-        var snapshots = await snapshotStore.LoadSnapshotsAsync(character.Id, cancellationToken);
+        var snapshots = (await snapshotStore.LoadSnapshotsAsync(character.Id, cancellationToken))
+            .OrderBy(record => record.Snapshot.RetrievedAt)
+            .ToArray();
         var live = await liveSnapshotCache.GetSnapshotAsync(
             character.DisplayName,
             async token => await hiscoresClient.GetPlayerSnapshotAsync(character.DisplayName, token),
