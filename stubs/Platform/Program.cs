@@ -5,7 +5,7 @@
  * from the window's page and serves that view's host page and root components to a browser through
  * Kestrel with Blazor interactive server rendering. Component services resolve from the app's own
  * services in the window's scope, as the BlazorWebView resolves them for its page, so every browser
- * tab shares that one scope.
+ * tab shares that one scope; the shell's data management actions are answered per browser connection.
  * RUNEGAINS_PLATFORM_URL (default http://127.0.0.1:5310) is where the page is served;
  * RUNEGAINS_STANDIN_SERVER, when set, receives the app's HTTP for the outside hosts.
  */
@@ -14,6 +14,7 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui.Dispatching;
+using RuneGains.App.Services;
 using RuneGains.Desktop;
 using RuneGains.StandInPlatform;
 
@@ -72,8 +73,12 @@ builder.Services.AddServerSideBlazor(options =>
     }
 });
 
+// The Windows shell's pickers, clipboard and Explorer are answered in each connection's browser.
+builder.Services.AddScoped<IDataManagementActions, StandInDataManagementActions>();
+
 // Each service type the app registered resolves from the window's scope, unless the web host has
-// its own (navigation, JS runtime, hosting and hosted services, logging, options, metrics).
+// its own (navigation, JS runtime, hosting and hosted services, logging, options, metrics, the
+// data management actions above).
 string[] webHostNamespaces = ["Microsoft.Extensions.Hosting", "Microsoft.Extensions.Logging", "Microsoft.Extensions.Options", "Microsoft.Extensions.Diagnostics"];
 var forwardedTypes = mauiServices
     .Where(descriptor => !descriptor.IsKeyedService && !descriptor.ServiceType.ContainsGenericParameters)
