@@ -53,7 +53,7 @@ public sealed class RuneGainsProfile
         var profile = new RuneGainsProfile(id, normalizedDisplayName, createdAt, mainCharacterId);
         profile.characters.AddRange(savedCharacters.OrderBy(character => character.AddedAt));
 
-        if (profile.characters.Count > 0 && profile.MainCharacter is null)
+        if (profile.characters.Count > 0 && profile.characters.All(character => character.Id != profile.MainCharacterId))
         {
             profile.MainCharacterId = profile.characters[0].Id;
         }

@@ -18,6 +18,7 @@ public class SkillOverview : ComponentBase, IDisposable
     ];
 
     private readonly CancellationTokenSource componentLifetimeCancellation = new();
+    private CancellationTokenSource? loadCancellation;
     private RuneScapeCharacter? character;
     private SkillAnalyticsSummary? analytics;
     private SkillAnalyticsRange selectedRange;
@@ -122,6 +123,7 @@ public class SkillOverview : ComponentBase, IDisposable
     {
         isDisposed = true;
         componentLifetimeCancellation.Cancel();
+        loadCancellation?.Dispose();
     }
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
@@ -550,7 +552,11 @@ public class SkillOverview : ComponentBase, IDisposable
             return;
         }
 
-        var cancellationToken = componentLifetimeCancellation.Token;
+        // A newer load (another skill, character or range) cancels the earlier one so it cannot finish last.
+        loadCancellation?.Cancel();
+        loadCancellation?.Dispose();
+        loadCancellation = CancellationTokenSource.CreateLinkedTokenSource(componentLifetimeCancellation.Token);
+        var cancellationToken = loadCancellation.Token;
         isLoading = true;
         errorMessage = null;
         analytics = null;
@@ -592,7 +598,7 @@ public class SkillOverview : ComponentBase, IDisposable
 
         try
         {
-            analytics = await XpTrackingService.GetSkillAnalyticsAsync(
+            var loadedAnalytics = await XpTrackingService.GetSkillAnalyticsAsync(
                 character,
                 canonicalSkillName,
                 selectedRange,
@@ -605,6 +611,7 @@ public class SkillOverview : ComponentBase, IDisposable
                 return;
             }
 
+            analytics = loadedAnalytics;
             if (analytics.LatestSnapshot is null)
             {
                 errorMessage = "No saved XP history exists for this character yet. Add a baseline snapshot and let daily reset tracking build history first.";
@@ -620,7 +627,7 @@ public class SkillOverview : ComponentBase, IDisposable
         }
         finally
         {
-            if (!isDisposed)
+            if (!isDisposed && !cancellationToken.IsCancellationRequested)
             {
                 isLoading = false;
             }
