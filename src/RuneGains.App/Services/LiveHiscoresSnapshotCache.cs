@@ -24,9 +24,9 @@ public sealed class LiveHiscoresSnapshotCache
         CancellationToken cancellationToken = default)
     {
         var cacheKey = NormalizePlayerName(playerName);
-        var cachedAtUtc = timeProvider.GetUtcNow();
+        var nowUtc = timeProvider.GetUtcNow();
 
-        if (entries.TryGetValue(cacheKey, out var cachedEntry) && cachedAtUtc - cachedEntry.CachedAtUtc < CacheLifetime)
+        if (entries.TryGetValue(cacheKey, out var cachedEntry) && nowUtc - cachedEntry.CachedAtUtc < CacheLifetime)
         {
             return cachedEntry.Snapshot;
         }
@@ -36,8 +36,8 @@ public sealed class LiveHiscoresSnapshotCache
 
         try
         {
-            cachedAtUtc = timeProvider.GetUtcNow();
-            if (entries.TryGetValue(cacheKey, out cachedEntry) && cachedAtUtc - cachedEntry.CachedAtUtc < CacheLifetime)
+            nowUtc = timeProvider.GetUtcNow();
+            if (entries.TryGetValue(cacheKey, out cachedEntry) && nowUtc - cachedEntry.CachedAtUtc < CacheLifetime)
             {
                 return cachedEntry.Snapshot;
             }
@@ -47,7 +47,7 @@ public sealed class LiveHiscoresSnapshotCache
                 var snapshot = await loader(cancellationToken);
                 if (snapshot is not null)
                 {
-                    entries[cacheKey] = new CacheEntry(snapshot, cachedAtUtc);
+                    entries[cacheKey] = new CacheEntry(snapshot, nowUtc);
                 }
 
                 return snapshot ?? cachedEntry?.Snapshot;

@@ -100,7 +100,7 @@ public sealed class ProfileSessionState
         }
 
         var normalizedDisplayName = displayName.Trim();
-        if (CurrentProfile.Characters.Count >= 5)
+        if (CurrentProfile.Characters.Count >= RuneGainsProfile.MaxCharacters)
         {
             return AddCharacterResult.CharacterLimitReached;
         }
@@ -119,7 +119,7 @@ public sealed class ProfileSessionState
         var result = CurrentProfile.TryAddCharacter(displayName, DateTimeOffset.UtcNow);
         if (result == AddCharacterResult.Added)
         {
-            var character = CurrentProfile.Characters.Single(@char => string.Equals(@char.DisplayName, normalizedDisplayName, StringComparison.OrdinalIgnoreCase));
+            var character = CurrentProfile.Characters.Single(existing => string.Equals(existing.DisplayName, normalizedDisplayName, StringComparison.OrdinalIgnoreCase));
             try
             {
                 await profileStore.SaveProfileAsync(CurrentProfile, cancellationToken);

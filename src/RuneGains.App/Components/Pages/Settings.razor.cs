@@ -10,7 +10,7 @@ namespace RuneGains.App.Components.Pages;
 [Route("/profile")]
 public partial class Settings : ComponentBase, IDisposable
 {
-    private const int MaxTrackedCharacters = 5;
+    private const int MaxTrackedCharacters = RuneGainsProfile.MaxCharacters;
     private const string XpHistoryClearConfirmationPhrase = "CLEAR XP HISTORY";
     private const string RestoreBackupConfirmationPhrase = "RESTORE BACKUP";
 
