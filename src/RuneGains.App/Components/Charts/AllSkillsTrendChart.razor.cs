@@ -323,11 +323,11 @@ public class AllSkillsTrendChart : ComponentBase, IAsyncDisposable, IDisposable
         hasUserModifiedSelection = true;
 
         var isChecked = args.Value is true;
-        var shouldRender = isChecked
+        var selectionChanged = isChecked
             ? selectedSkills.Add(skillName)
             : selectedSkills.Remove(skillName);
 
-        if (shouldRender)
+        if (selectionChanged)
         {
             await RenderChartAsync();
         }

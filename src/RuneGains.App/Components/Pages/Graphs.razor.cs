@@ -264,7 +264,7 @@ public partial class Graphs : IDisposable
     }
 
     /// <summary>
-    /// Each bucket rounds up, so 13.2 days gives "2w" and 40 days gives "2mo".
+    /// Each bucket rounds up, so 13.2 days gives "2w" and 40 days gives "6w".
     /// </summary>
     private static string FormatEtaDays(double estimatedDays)
     {

@@ -117,7 +117,7 @@ public class Players : ComponentBase, IDisposable
             builder.AddMarkupContent(64, "<h3 class=\"h5\">Overall</h3>\r\n                        ");
             builder.OpenElement(65, "div");
             builder.AddContent(66, "Total level: ");
-            builder.AddContent(67, (object)snapshot.Overall.Level);
+            builder.AddContent(67, snapshot.Overall.Level);
             builder.CloseElement();
             builder.AddMarkupContent(68, "\r\n                        ");
             builder.OpenElement(69, "div");
@@ -141,7 +141,7 @@ public class Players : ComponentBase, IDisposable
             builder.AddAttribute(82, "class", "card-body");
             builder.AddMarkupContent(83, "<h3 class=\"h5\">Tracked Skills</h3>\r\n                        ");
             builder.OpenElement(84, "div");
-            builder.AddContent(85, (object)snapshot.Skills.Count);
+            builder.AddContent(85, snapshot.Skills.Count);
             builder.AddContent(86, " skills loaded");
             builder.CloseElement();
             builder.AddMarkupContent(87, "\r\n                        ");
@@ -189,7 +189,7 @@ public class Players : ComponentBase, IDisposable
                 builder.CloseElement();
                 builder.AddMarkupContent(112, "\r\n                            ");
                 builder.OpenElement(113, "td");
-                builder.AddContent(114, (object)skill.Level);
+                builder.AddContent(114, skill.Level);
                 builder.CloseElement();
                 builder.AddMarkupContent(115, "\r\n                            ");
                 builder.OpenElement(116, "td");

@@ -88,7 +88,7 @@ public class SkillOverview : ComponentBase, IDisposable
                 return "Target Complete";
             }
 
-            return progress.TargetExperience == 200_000_000L
+            return progress.TargetExperience == RuneScapeSkillLevelCalculator.MaximumExperience
                 ? "Next Target: 200M XP"
                 : $"Next Target: Level {progress.CurrentLevel + 1}";
         }
@@ -129,9 +129,9 @@ public class SkillOverview : ComponentBase, IDisposable
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Web.PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        __builder.AddAttribute(1, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)(titleBuilder =>
         {
-            __builder2.AddContent(2, PageTitle);
+            titleBuilder.AddContent(2, PageTitle);
         }));
         __builder.CloseComponent();
         if (!ProfileState.IsLoaded || !AppSettingsState.IsLoaded || isLoading)
@@ -155,7 +155,7 @@ public class SkillOverview : ComponentBase, IDisposable
                 __builder.OpenElement(13, "button");
                 __builder.AddAttribute(14, "class", "btn btn-primary");
                 __builder.AddAttribute(15, "type", "button");
-                __builder.AddAttribute(16, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(BackToDashboard)));
+                __builder.AddAttribute(16, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, BackToDashboard));
                 __builder.AddContent(17, "Back to dashboard");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -171,7 +171,7 @@ public class SkillOverview : ComponentBase, IDisposable
                 __builder.OpenElement(21, "button");
                 __builder.AddAttribute(22, "class", "skill-back-link");
                 __builder.AddAttribute(23, "type", "button");
-                __builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(BackToDashboard)));
+                __builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, BackToDashboard));
                 __builder.AddContent(25, "Back to dashboard");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(26, "\r\n            ");
@@ -327,27 +327,27 @@ public class SkillOverview : ComponentBase, IDisposable
                 __builder.AddAttribute(131, "class", "chart-grid skill-chart-grid");
                 __builder.OpenComponent<global::RuneGains.App.Components.Charts.XpGainChart>(132);
                 __builder.AddComponentParameter(133, "Title", "Daily XP");
-                __builder.AddComponentParameter(134, "Eyebrow", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(SelectedRangeLabel));
-                __builder.AddComponentParameter(135, "Summary", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(DailyTrendSummary));
+                __builder.AddComponentParameter(134, "Eyebrow", SelectedRangeLabel);
+                __builder.AddComponentParameter(135, "Summary", DailyTrendSummary);
                 __builder.AddComponentParameter(136, "Variant", "bar");
-                __builder.AddComponentParameter(137, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<global::RuneGains.App.Components.Charts.GainChartPoint>>(analytics.DailyExperienceTrend));
+                __builder.AddComponentParameter(137, "Points", analytics.DailyExperienceTrend);
                 __builder.CloseComponent();
                 __builder.AddMarkupContent(138, "\r\n\r\n        ");
                 __builder.OpenComponent<global::RuneGains.App.Components.Charts.XpGainChart>(139);
                 __builder.AddComponentParameter(140, "Title", "Cumulative XP");
-                __builder.AddComponentParameter(141, "Eyebrow", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(SelectedRangeLabel));
-                __builder.AddComponentParameter(142, "Summary", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(CumulativeSummary));
+                __builder.AddComponentParameter(141, "Eyebrow", SelectedRangeLabel);
+                __builder.AddComponentParameter(142, "Summary", CumulativeSummary);
                 __builder.AddComponentParameter(143, "Variant", "line");
-                __builder.AddComponentParameter(144, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<global::RuneGains.App.Components.Charts.GainChartPoint>>(analytics.CumulativeExperienceTrend));
+                __builder.AddComponentParameter(144, "Points", analytics.CumulativeExperienceTrend);
                 __builder.CloseComponent();
                 __builder.AddMarkupContent(145, "\r\n\r\n        ");
                 __builder.OpenComponent<global::RuneGains.App.Components.Charts.XpGainChart>(146);
                 __builder.AddComponentParameter(147, "Title", "Rank Trend");
-                __builder.AddComponentParameter(148, "Eyebrow", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(SelectedRangeLabel));
-                __builder.AddComponentParameter(149, "Summary", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(RankTrendSummary));
+                __builder.AddComponentParameter(148, "Eyebrow", SelectedRangeLabel);
+                __builder.AddComponentParameter(149, "Summary", RankTrendSummary);
                 __builder.AddComponentParameter(150, "Variant", "line");
                 __builder.AddComponentParameter(151, "Unit", "rank");
-                __builder.AddComponentParameter(152, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<global::RuneGains.App.Components.Charts.GainChartPoint>>(analytics.RankTrend));
+                __builder.AddComponentParameter(152, "Points", analytics.RankTrend);
                 __builder.CloseComponent();
                 __builder.AddMarkupContent(153, "\r\n\r\n        ");
                 __builder.OpenComponent<global::RuneGains.App.Components.Charts.XpGainChart>(154);
@@ -355,7 +355,7 @@ public class SkillOverview : ComponentBase, IDisposable
                 __builder.AddComponentParameter(156, "Eyebrow", "Reset windows");
                 __builder.AddComponentParameter(157, "Summary", "Today, yesterday, and larger resets");
                 __builder.AddComponentParameter(158, "Variant", "bar");
-                __builder.AddComponentParameter(159, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<global::RuneGains.App.Components.Charts.GainChartPoint>>(analytics.PeriodComparison));
+                __builder.AddComponentParameter(159, "Points", analytics.PeriodComparison);
                 __builder.CloseComponent();
                 __builder.CloseElement();
                 __builder.OpenElement(160, "div");
