@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using RuneGains.Domain.Models;
-
 namespace RuneGains.App.Services;
 
 /// <summary>

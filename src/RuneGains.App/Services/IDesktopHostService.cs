@@ -1,5 +1,3 @@
-using RuneGains.App.Services;
-
 namespace RuneGains.App.Services;
 
 public interface IDesktopHostService

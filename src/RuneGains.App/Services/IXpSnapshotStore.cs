@@ -1,6 +1,4 @@
-using Microsoft.Data.Sqlite;
 using RuneGains.Domain.Models;
-using System.Text.Json;
 
 namespace RuneGains.App.Services;
 
