@@ -80,7 +80,7 @@ public sealed class DesktopTests : IDisposable
         Assert.Equal(Path.Combine(home, "moved", "runegains.db"), result.DatabasePath);
         var next = Launch();
         Assert.Equal(result.DatabasePath, (await next.GetRequiredService<IDataManagementStore>().GetDataSummaryAsync()).DatabasePath);
-        Assert.Equal("Moved", (await next.GetRequiredService<IProfileStore>().LoadProfileAsync()).DisplayName);
+        Assert.Equal("Moved", (await next.GetRequiredService<IProfileStore>().LoadProfileAsync())!.DisplayName);
     }
 
     [Fact]

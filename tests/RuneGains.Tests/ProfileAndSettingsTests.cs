@@ -45,7 +45,7 @@ public sealed class ProfileAndSettingsTests : IDisposable
 
         Assert.Equal(AddCharacterResult.CharacterLimitReached, await profile.AddCharacterAsync("Foxtrot"));
         var reloaded = await services.GetRequiredService<IProfileStore>().LoadProfileAsync();
-        Assert.Equal(5, reloaded.Characters.Count);
+        Assert.Equal(5, reloaded!.Characters.Count);
         Assert.Equal(alpha.Id, reloaded.MainCharacterId);
     }
 
@@ -67,7 +67,7 @@ public sealed class ProfileAndSettingsTests : IDisposable
 
         Assert.Empty(await store.LoadSnapshotsAsync(bravo.Id));
         Assert.Single(await store.LoadSnapshotsAsync(alpha.Id));
-        Assert.Equal(alpha.Id, (await services.GetRequiredService<IProfileStore>().LoadProfileAsync()).MainCharacterId);
+        Assert.Equal(alpha.Id, (await services.GetRequiredService<IProfileStore>().LoadProfileAsync())!.MainCharacterId);
     }
 
     [Fact]

@@ -6,7 +6,7 @@ public interface IDataManagementActions
 
     Task<bool> OpenFolderAsync(string folderPath, CancellationToken cancellationToken = default);
 
-    Task<string> BrowseForFolderAsync(string? initialFolderPath = null, CancellationToken cancellationToken = default);
+    Task<string?> BrowseForFolderAsync(string? initialFolderPath = null, CancellationToken cancellationToken = default);
 
-    Task<string> PickDatabaseFileAsync(CancellationToken cancellationToken = default);
+    Task<string?> PickDatabaseFileAsync(CancellationToken cancellationToken = default);
 }

@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Options;
-
 namespace RuneGains.App.Services;
 
 /// <summary>
@@ -7,7 +5,7 @@ namespace RuneGains.App.Services;
 /// </summary>
 public interface IErrorReportService
 {
-    string LogDirectory { get; }
+    string? LogDirectory { get; }
 
     Task<bool> EnsureLogDirectoryAsync(CancellationToken cancellationToken = default);
 

@@ -6,7 +6,7 @@ public interface IProfileStore
 {
     Task EnsureCreatedAsync(CancellationToken cancellationToken = default);
 
-    Task<RuneGainsProfile> LoadProfileAsync(CancellationToken cancellationToken = default);
+    Task<RuneGainsProfile?> LoadProfileAsync(CancellationToken cancellationToken = default);
 
     Task SaveProfileAsync(RuneGainsProfile profile, CancellationToken cancellationToken = default);
 

@@ -4,5 +4,5 @@ namespace RuneGains.App.Services;
 
 public interface IRuneScapeHiscoresClient
 {
-    Task<PlayerSnapshot> GetPlayerSnapshotAsync(string playerName, CancellationToken cancellationToken = default);
+    Task<PlayerSnapshot?> GetPlayerSnapshotAsync(string playerName, CancellationToken cancellationToken = default);
 }
