@@ -291,7 +291,7 @@ public static class RuneScapeSkillLevelCalculator
     {
         var points = 0;
 
-        for (var currentLevel = 1; currentLevel < level; currentLevel++)
+        for (var currentLevel = MinimumLevel; currentLevel < level; currentLevel++)
         {
             points += (int)Math.Floor(currentLevel + 300 * Math.Pow(2, currentLevel / 7d));
         }
