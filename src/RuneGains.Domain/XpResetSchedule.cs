@@ -4,8 +4,7 @@ public static class XpResetSchedule
 {
     public static DateTimeOffset GetCurrentResetStart(XpResetPeriod period, DateTimeOffset now)
     {
-        var utcNow = now.ToUniversalTime();
-        var utcDate = utcNow.Date;
+        var utcDate = now.ToUniversalTime().Date;
 
         return period switch
         {

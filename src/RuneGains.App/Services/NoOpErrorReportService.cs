@@ -21,9 +21,8 @@ public sealed class NoOpErrorReportService(TimeProvider timeProvider) : IErrorRe
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var timestamp = timeProvider.GetUtcNow();
         return Task.FromResult(new ErrorReport(
-            ErrorReferenceCode.Create(timestamp, source, exception),
+            ErrorReferenceCode.Create(timeProvider.GetUtcNow(), source, exception),
             LogDirectory));
     }
 }

@@ -973,8 +973,7 @@ public sealed class SqliteProfileStore : IProfileStore, IApplicationSettingsStor
         command.Parameters.AddWithValue("$snapshotKind", TrackedSnapshotKind.AutomaticReset.ToString());
         command.Parameters.AddWithValue("$blockStartUtc", resetBlockStartUtc.ToString("O"));
 
-        var result = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt32(result ?? 0) > 0;
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken) ?? 0) > 0;
     }
 
     public async Task<IReadOnlyList<TrackedSnapshotRecord>> LoadSnapshotsAsync(
